@@ -129,6 +129,7 @@ namespace AliyunIpPush
                 domain = section.Keys["domain"];
                 section = data.Sections.GetSectionData("soft_config");
                 TimeOut = Convert.ToDouble(section.Keys["TimeOut"]);
+                url = section.Keys["url"] ?? url;
             }
             catch (Exception e)
             {
@@ -169,11 +170,11 @@ namespace AliyunIpPush
                     // whatever its RR or Type.
                     foreach (DescribeDomainRecordsResponse.Record record in recordsResponse)
                     {
-                        oldIp = record.Value;
                         recordId = record.RecordId;
                         record.Value = getIp;
                         //修改原解析记录解析记录
                         UpdateDomainRecords(record); 
+                        oldIp = record.Value;
                     }
                     log.Info("域名：" + domain + ",Ip地址已更新");
                 }
