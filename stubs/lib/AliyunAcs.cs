@@ -72,12 +72,16 @@ namespace Aliyun.Acs.Core
         /// </summary>
         public static string Sign(IDictionary<string, string> query, string accessKeySecret)
         {
-            string canonical = string.Join("&", query.Where(p => p.Key != "Signature").OrderBy(p => p.Key, StringComparer.Ordinal)
-                .Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value)));
+            string canonical = QueryString(query.Where(p => p.Key != "Signature").OrderBy(p => p.Key, StringComparer.Ordinal));
             using (HMACSHA1 hmac = new HMACSHA1(Encoding.UTF8.GetBytes(accessKeySecret + "&")))
             {
                 return Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes("GET&%2F&" + Uri.EscapeDataString(canonical))));
             }
+        }
+
+        private static string QueryString(IEnumerable<KeyValuePair<string, string>> query)
+        {
+            return string.Join("&", query.Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value)));
         }
 
         public T GetAcsResponse<T>(AcsRequest<T> request) where T : AcsResponse
@@ -93,7 +97,7 @@ namespace Aliyun.Acs.Core
             query["Timestamp"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
             query["Signature"] = Sign(query, profile.AccessKeySecret);
             string endpoint = Environment.GetEnvironmentVariable("ALIDNS_ENDPOINT") ?? "https://alidns.aliyuncs.com/";
-            string url = endpoint + "?" + string.Join("&", query.Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value)));
+            string url = endpoint + "?" + QueryString(query);
 
             HttpWebResponse response;
             try
