@@ -7,8 +7,7 @@ namespace FSLib.Network.Http
 {
     public enum HttpMethod
     {
-        Get,
-        Post
+        Get
     }
 
     public class HttpSetting
