@@ -92,6 +92,12 @@ namespace AliyunIpPush
         {
             try
             {
+                // A config.ini that holds anything is the user's and is never replaced by the template.
+                FileInfo file = new FileInfo(GetWindowsServiceInstallPath(ServerName) + "\\\\config.ini");
+                if (file.Exists && file.Length > 0)
+                {
+                    return;
+                }
                 //实例化INI管理器
                 IniData data = new IniData();
                 //这条代码是为文件添加一个分区
@@ -128,14 +134,13 @@ namespace AliyunIpPush
                 accessKeySecret = section.Keys["accessKeySecret"];
                 domain = section.Keys["domain"];
                 section = data.Sections.GetSectionData("soft_config");
-                TimeOut = Convert.ToDouble(section.Keys["TimeOut"]);
+                TimeOut = double.Parse(section.Keys["TimeOut"]);
                 url = section.Keys["url"] ?? url;
             }
             catch (Exception e)
             {
                 log.Error("配置文件出错，请检查config.ini文件，然后重启服务" + e.Message);
-                // InitConfig overwrites config.ini, so any values already in the file are replaced
-                // by the template.
+                // InitConfig writes the template only where config.ini is missing or empty.
                 InitConfig();
             }
 

@@ -89,6 +89,18 @@ namespace AliyunIpPush.Tests
         }
 
         [Fact]
+        public void StartWithAnUnreadableConfigKeepsIt()
+        {
+            foreach (string timeOut in new[] { "TimeOut = 5s\n", "" })
+            {
+                string ini = "[Aliyun_config]\naccessKeyId = mine\n[soft_config]\n" + timeOut;
+                File.WriteAllText(Ini, ini);
+                Assert.Contains("配置文件出错", LogOf(() => new Service1()));
+                Assert.Equal(ini, File.ReadAllText(Ini));
+            }
+        }
+
+        [Fact]
         public void TickRewritesTheDomainsRecordsOnceThenSeesNoChange()
         {
             WriteConfig("testSecret", port);
