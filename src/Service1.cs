@@ -162,8 +162,7 @@ namespace AliyunIpPush
                     log.Info("未获取到IP地址");
                     return;
                 }
-                // oldIp starts empty, so the first successful lookup always reads the records and
-                // rewrites them, even if they already match.
+                // oldIp starts empty, so the first successful lookup always reads the records.
                 if (oldIp != getIp)
                 {
                     List<DescribeDomainRecordsResponse.Record> recordsResponse = GetDomainRecords(domain);
@@ -171,14 +170,23 @@ namespace AliyunIpPush
                     // tick tries again, because oldIp is left unchanged.
                     oldIp = recordsResponse[0].Value;
                     log.Info("Ip地址：" + getIp.ToString());
-                    // Every record returned for the domain is rewritten to the new address,
-                    // whatever its RR or Type.
+                    // Only the address records (A, or AAAA for an IPv6 address) take the new address;
+                    // mail, text and alias records keep their values, and one that already holds it
+                    // is not sent again.
+                    string type = System.Net.IPAddress.Parse(getIp).AddressFamily == AddressFamily.InterNetworkV6 ? "AAAA" : "A";
                     foreach (DescribeDomainRecordsResponse.Record record in recordsResponse)
                     {
+                        if (record.Type != type)
+                        {
+                            continue;
+                        }
                         recordId = record.RecordId;
-                        record.Value = getIp;
-                        //修改原解析记录解析记录
-                        UpdateDomainRecords(record); 
+                        if (record.Value != getIp)
+                        {
+                            record.Value = getIp;
+                            //修改原解析记录解析记录
+                            UpdateDomainRecords(record); 
+                        }
                         oldIp = record.Value;
                     }
                     log.Info("域名：" + domain + ",Ip地址已更新");

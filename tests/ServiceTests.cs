@@ -108,7 +108,7 @@ namespace AliyunIpPush.Tests
             string[] other = Values("example.org");
 
             Assert.Contains("Ip地址已更新", LogOf(() => service._MyTimerElapsed(null, null)));
-            Assert.All(Values("example.com"), v => Assert.Equal("127.0.0.1", v));
+            Assert.Equal(new[] { "127.0.0.1", "127.0.0.1", "mail.example.com" }, Values("example.com"));
             Assert.Equal(other, Values("example.org"));
 
             string second = LogOf(() => service._MyTimerElapsed(null, null));
@@ -138,10 +138,11 @@ namespace AliyunIpPush.Tests
             string log = LogOf(() =>
             {
                 Process.Start("mono-service", "-l:" + lockFile + " -d:" + InstallDir + " AliyunIpPush.exe").WaitForExit();
-                for (int i = 0; i < 100 && Values("example.com")[0] != "127.0.0.1"; i++)
+                for (int i = 0; i < 100 && Values("example.com")[1] != "127.0.0.1"; i++)
                 {
                     Thread.Sleep(200);
                 }
+                Thread.Sleep(1000);
                 Process.Start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit();
                 for (int i = 0; i < 50 && File.Exists(lockFile); i++)
                 {
