@@ -232,8 +232,9 @@ namespace AliyunIpPush
                 }
 
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                log.Error("获取IP地址出错。" + e.Message);
             }
 
             return ip;
