@@ -109,7 +109,7 @@ namespace AliyunIpPush
                 data["Aliyun_config"].AddKey("domain", "请改成你要udpate的domain");
                 data.Sections.AddSection("soft_config");
                 data["soft_config"].AddKey("TimeOut", "轮询时间，单位S");
-                IniParser.WriteFile(GetWindowsServiceInstallPath(ServerName) + "\\\\config.ini", data, null);
+                IniParser.WriteFile(file.FullName, data, null);
             }
             catch (Exception e)
             {
