@@ -244,7 +244,7 @@ namespace AliyunIpPush
         /// </summary>
         private void GetRecordId()
         {
-            DefaultAcsClient client = client = new DefaultAcsClient(DefaultProfile.GetProfile(regionId, accessKeyId, accessKeySecret));
+            DefaultAcsClient client = new DefaultAcsClient(DefaultProfile.GetProfile(regionId, accessKeyId, accessKeySecret));
             DescribeDomainRecordsRequest request = new DescribeDomainRecordsRequest();
             request.DomainName = domain;
             client.GetAcsResponse(request);
@@ -255,7 +255,7 @@ namespace AliyunIpPush
         /// <param name="domain">要解析的域名</param>
         private List<DescribeDomainRecordsResponse.Record> GetDomainRecords(string domain)
         {
-            DefaultAcsClient client = client = new DefaultAcsClient(DefaultProfile.GetProfile(regionId, accessKeyId, accessKeySecret));
+            DefaultAcsClient client = new DefaultAcsClient(DefaultProfile.GetProfile(regionId, accessKeyId, accessKeySecret));
             DescribeDomainRecordsRequest request = new DescribeDomainRecordsRequest();
             request.DomainName = domain;
             return client.GetAcsResponse(request).DomainRecords;
