@@ -169,7 +169,7 @@ namespace AliyunIpPush
                     // Throws when the domain has no records; the catch below logs it and the next
                     // tick tries again, because oldIp is left unchanged.
                     oldIp = recordsResponse[0].Value;
-                    log.Info("Ip地址：" + getIp.ToString());
+                    log.Info("Ip地址：" + getIp);
                     // Only the address records (A, or AAAA for an IPv6 address) take the new address;
                     // mail, text and alias records keep their values, and one that already holds it
                     // is not sent again.
@@ -199,7 +199,7 @@ namespace AliyunIpPush
             }
             catch (Exception ep)
             {
-                log.Error("定时任务出错。" + ep.Message.ToString());
+                log.Error("定时任务出错。" + ep.Message);
             }
 
         }
@@ -219,7 +219,7 @@ namespace AliyunIpPush
 
                 if (returnStr.IsValid())
                 {
-                    JObject json = JObject.Parse(returnStr.Result.ToString());
+                    JObject json = JObject.Parse(returnStr.Result);
                     Console.WriteLine(json["data"]["ip"]); //针对淘宝IP地址API
                     string value = json["data"]["ip"].ToString().Trim();
                     System.Net.IPAddress address;
