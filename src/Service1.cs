@@ -46,7 +46,6 @@ namespace AliyunIpPush
             GetConfig();
             //init server
             InitializeComponent();
-            InitializeComponent();
             // Interval is in milliseconds, so TimeOut seconds from config.ini are multiplied by
             // 1000; e.g. TimeOut 60 gives 60000 ms. GetConfig must run first or the default of 1
             // second is used.
